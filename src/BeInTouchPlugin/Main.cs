@@ -84,6 +84,7 @@ namespace Plugin.EvbeNor
         /// </summary>
         public static void Stop()
         {
+            PluginContext.WebServerHandler.Stop();
             PluginContext.AuthClient.Disconnect();
         }
         #endregion

@@ -54,5 +54,14 @@ namespace Plugin.EvbeNor.App.Workers
                 Log.Error(ex, ex.Message);
             }
         }
+
+        /// <summary>
+        /// Остановить фоновый процесс и закрыть веб-сокет.
+        /// </summary>
+        public override void Dispose()
+        {
+            base.Dispose();
+            WebSocketHandler?.Stop();
+        }
     }
 }
