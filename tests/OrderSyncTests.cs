@@ -25,8 +25,8 @@ namespace Tests
             worker.Elapsed();
 
             Assert.Matches(@"^SetOrder #1 rev=1 BillCode=\d{4} IsBonusesSpend=False MaxSum=0 Client=\+7 \(900\) 111-22-33$", Assert.Single(Calls("SetOrder")));
-            Assert.Equal(new[] { $"SetGuest order={Order1} phone=7 (900) 111-22-33" }, Calls("SetGuest"));
-            Assert.Equal(new[] { $"SetBonusLimit order={Order1} maxSum=0" }, Calls("SetBonusLimit"));
+            Assert.Equal(new[] { $"SetGuest #1 order={Order1} phone=7 (900) 111-22-33" }, Calls("SetGuest"));
+            Assert.Equal(new[] { $"SetBonusLimit #1 order={Order1} maxSum=0" }, Calls("SetBonusLimit"));
             Assert.Empty(PluginContext.OrderForSendingCache.GetAll());
         }
 

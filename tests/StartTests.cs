@@ -12,7 +12,7 @@ namespace Tests
         {
             Start();
 
-            Assert.Equal(new[] { "Connect ips=127.0.0.1 port=8585 version=2.5.22 main=True" }, Calls("Connect"));
+            Assert.Equal(new[] { "Connect ips=127.0.0.1 port=8585 version=2.5.22 main=True: connected" }, Calls("Connect"));
             Assert.Equal("rest-001", PluginContext.PluginConfig.RestaurantCode);
             Assert.Equal("https://beintouch.example/join/rest-001", PluginContext.PluginConfig.JoinUsUrl);
             Assert.Equal("secret-key", PluginContext.PluginConfig.Key);
@@ -34,7 +34,7 @@ namespace Tests
         {
             Start(world => world["BeInTouch"]["RestaurantCode"] = null);
 
-            Assert.Single(Calls("Connect"));
+            Assert.EndsWith("refused, no restaurant code", Assert.Single(Calls("Connect")));
             Assert.False(BeInTouch.Connected);
             Assert.Null(PluginContext.PluginConfig.RestaurantCode);
             Assert.Null(PluginContext.PluginConfig.Key);

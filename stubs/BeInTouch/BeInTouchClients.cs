@@ -55,8 +55,8 @@ namespace Clients.BeInTouch.Clients
     public sealed class OrdersClient : IOrdersClient
     {
         public SetOrderResponse SetOrder(string orderJson) => BeInTouchServer.Current.SetOrder(orderJson);
-        public void SetGuest(Guid orderId, string phone) => BeInTouchServer.Current.Print($"SetGuest order={orderId} phone={phone}");
-        public void SetBonusLimit(Guid orderId, decimal maxSum) => BeInTouchServer.Current.Print($"SetBonusLimit order={orderId} maxSum={maxSum:0.##}");
+        public void SetGuest(Guid orderId, string phone) => BeInTouchServer.Current.PrintOrderCall("SetGuest", orderId, $"phone={phone}");
+        public void SetBonusLimit(Guid orderId, decimal maxSum) => BeInTouchServer.Current.PrintOrderCall("SetBonusLimit", orderId, $"maxSum={maxSum:0.##}");
         public void SetOrderGroups(IEnumerable<IOrder> orders, IOperationService operations) => BeInTouchServer.Current.SetOrderGroups(orders);
     }
 }

@@ -67,8 +67,8 @@ namespace Clients.BeInTouch
 
         public ConnectResponse Connect(string[] ips, int port, Version pluginVersion, bool isMainTerminal)
         {
-            Print($"Connect ips={string.Join(",", ips)} port={port} version={pluginVersion} main={isMainTerminal}");
             Connected = !string.IsNullOrEmpty(RestaurantCode);
+            Print($"Connect ips={string.Join(",", ips)} port={port} version={pluginVersion} main={isMainTerminal}: " + (Connected ? "connected" : "refused, no restaurant code"));
             if (!Connected) return new ConnectResponse { IsSuccess = false };
             return new ConnectResponse
             {
@@ -91,6 +91,10 @@ namespace Clients.BeInTouch
                   $"MaxSum={order.SelectToken("PaymentLimit.MaxSum")} Client={order.SelectToken("Client.Phones[0].Value")}" + (Connected ? "" : " refused: terminal not connected"));
             return new SetOrderResponse { StatusCode = Connected ? OrderStatus.Succeeded : OrderStatus.NotSucceeded };
         }
+
+        /// <summary>Prints a call that names an order by id, with that order's number on the terminal.</summary>
+        public void PrintOrderCall(string call, Guid orderId, string received)
+            => Print($"{call} #{Resto.Front.Api.PluginContext.Operations.GetOrderById(orderId)?.Number} order={orderId} {received}");
 
         public void SetOrderGroups(IEnumerable<IOrder> orders)
             => Print($"SetOrderGroups orders=[{string.Join(",", orders.Select(order => "#" + order.Number))}]");

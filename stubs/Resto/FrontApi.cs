@@ -63,8 +63,8 @@ namespace Resto.Front.Api.Data.Device
 
 namespace Resto.Front.Api.Data.Common
 {
-    public interface ICafeSession { int Number { get; } DateTime OpenTime { get; } DateTime? CloseTime { get; } }
-    public interface IPaymentType { Guid Id { get; } string Name { get; } }
+    public interface ICafeSession { int Number { get; } DateTime OpenTime { get; } }
+    public interface IPaymentType { }
 }
 
 namespace Resto.Front.Api.Data.Print
@@ -82,7 +82,7 @@ namespace Resto.Front.Api.Data.Print
 namespace Resto.Front.Api.Data.Brd
 {
     public interface IPhone { string Value { get; } bool IsMain { get; } }
-    public interface IClient { Guid Id { get; } string Name { get; } IReadOnlyList<IPhone> Phones { get; } }
+    public interface IClient { Guid Id { get; } IReadOnlyList<IPhone> Phones { get; } }
 }
 
 namespace Resto.Front.Api.Data.Orders
