@@ -25,7 +25,7 @@ namespace Plugin.EvbeNor.App.Handlers
         /// </summary>
         public OrderChangedHandler()
         {
-            _subscription = PluginContext.Notifications.OrderChanged.Subscribe(OnOrderChanged);
+            Restart();
         }
         #endregion
 
