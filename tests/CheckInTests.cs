@@ -55,6 +55,17 @@ namespace Tests
         }
 
         [Fact]
+        public void GuestWithoutProgramWallet_KeepsMainLimit()
+        {
+            Start(world => world["BeInTouch"]["Guests"][0]["Wallets"][0]["Name"] = "Кешбэк");
+            Host.AddClientToOrder(null, Host.GetOrderById(Order1), Host.TryGetClientByPhone(null, IvanPhone));
+
+            var order = Host.GetOrderById(Order1).UpdatePaymentLimits();
+
+            Assert.Equal(240m, order.GetMainPaymentLimit().MaxSum);
+        }
+
+        [Fact]
         public void OrderPaymentLimit_WithWrongPosCredentials_AnswersAuthenticationError()
         {
             Start();

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using Plugin.EvbeNor.App.WebServer.Base;
@@ -54,9 +55,13 @@ namespace Tests
         }
 
         [Fact]
-        public void RequestParams_KeepPlus_AndFallBackToDefault()
+        public void RequestParams_KeepPlus_ReadDotNumbersInAnyLocale_AndFallBackToDefault()
         {
-            using var request = RequestParams.Parse("addGuest?guest=+79001112233&orderId=not-a-guid");
+            using var request = RequestParams.Parse("addGuest?guest=+79001112233&orderId=not-a-guid&sum=1.5");
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+            try { Assert.Equal(1.5, request.GetParam("sum", 0.0)); }
+            finally { CultureInfo.CurrentCulture = culture; }
 
             Assert.Equal("addGuest", request.Route);
             Assert.Equal("+79001112233", request.GetParam("guest", string.Empty));

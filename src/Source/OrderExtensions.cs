@@ -279,7 +279,7 @@ namespace Plugin.EvbeNor.App.Extensions
                     {
                         var balance = PluginContext.GuestClient.GetWallets(phone).Data.Wallets?
                             .FirstOrDefault(item => item.Name.Equals(programName, StringComparison.OrdinalIgnoreCase))
-                            .Balance ?? 0.0m;
+                            ?.Balance ?? 0.0m;
 
                         order.SetExternalData(ClientBalanceKey, balance, operationService);
                     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Nancy;
 using Nancy.Helpers;
@@ -107,7 +108,7 @@ namespace Plugin.EvbeNor.App.WebServer.Base
             try
             {
                 var kvp = _paramDict.Single(i => i.Key == key);
-                return double.Parse(kvp.Value);
+                return double.Parse(kvp.Value, CultureInfo.InvariantCulture);
             }
             catch
             {
