@@ -58,12 +58,12 @@ namespace Plugin.EvbeNor
         {
             PluginContext.Kernel.Bind<App.Interfaces.IBeInTouchConfig>().ToMethod(context => App.Helpers.Config.BeInTouchConfigHelper.Load(releaseType)).InSingletonScope();
 
-            var ipString = PluginContext.WebServerConfig.Ips;
+            var ips = PluginContext.WebServerConfig.Ips;
             if (PluginContext.WebServerConfig.EnabledDemo)
             {
-                ipString = ipString.Prepend(PluginContext.WebServerConfig.DemoIp).Distinct().ToArray();
+                ips = ips.Prepend(PluginContext.WebServerConfig.DemoIp).Distinct().ToArray();
             }
-            var connectResponse = PluginContext.AuthClient.Connect(ipString, PluginContext.WebServerConfig.Port, System.Version.Parse(pluginVersion), PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal);
+            var connectResponse = PluginContext.AuthClient.Connect(ips, PluginContext.WebServerConfig.Port, System.Version.Parse(pluginVersion), PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal);
             if (connectResponse?.IsSuccess == true)
             {
                 PluginContext.PluginConfig.RestaurantCode = connectResponse?.RestaurantCode;

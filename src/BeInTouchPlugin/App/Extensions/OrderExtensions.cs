@@ -115,11 +115,11 @@ namespace Plugin.EvbeNor.App.Extensions
             try
             {
                 if (order == null || order is IDeliveryOrder) return null;
-                var session = PluginContext.Operations.GetCafeSessions().OrderByDescending(item => item.Number).FirstOrDefault().OpenTime;
-                var day = session.Day;
-                var month = session.Month * 100;
-                var trueString = ((order.Number + day + month) % 10000).ToString("0000");
-                return $"{trueString[1]}{trueString[3]}{trueString[0]}{trueString[2]}";
+                var sessionOpenTime = PluginContext.Operations.GetCafeSessions().OrderByDescending(item => item.Number).FirstOrDefault().OpenTime;
+                var day = sessionOpenTime.Day;
+                var month = sessionOpenTime.Month * 100;
+                var codeDigits = ((order.Number + day + month) % 10000).ToString("0000");
+                return $"{codeDigits[1]}{codeDigits[3]}{codeDigits[0]}{codeDigits[2]}";
             }
             catch (Exception e)
             {
@@ -386,9 +386,9 @@ namespace Plugin.EvbeNor.App.Extensions
                 if (orders.Any())
                 {
                     // Заказ был разделён и необходимо произвести расчет лимитов для всех суб-заказов.
-                    foreach (var parentOrder in orders)
+                    foreach (var childOrder in orders)
                     {
-                        parentOrder.DoCheckn(guestPhone, out var localOutLimit);
+                        childOrder.DoCheckn(guestPhone, out var localOutLimit);
                         outLimit += localOutLimit;
                     }
 

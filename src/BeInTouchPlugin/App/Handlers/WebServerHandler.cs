@@ -264,7 +264,7 @@ namespace Plugin.EvbeNor.App.Handlers
                 return;
             }
 
-            OrderExtensions.DoCheckn(orderId, guest, out var paymentAmount);
+            OrderExtensions.DoCheckn(orderId, guest, out _);
 
             // The order may not be immediately changed.
 

@@ -32,7 +32,7 @@ namespace Plugin.EvbeNor.App.Workers
         /// <param name="orderJson">Информация отправляемого заказа.</param>
         /// <param name="revision">Ревизия отправляемого заказа.</param>
         /// <param name="phone">Информация о гостевом номере.</param>
-        private void SentOrder(string orderCacheKey, string orderJson, int revision, string phone)
+        private void SendOrder(string orderCacheKey, string orderJson, int revision, string phone)
         {
             var id = Guid.Parse(orderCacheKey);
 
@@ -121,7 +121,7 @@ namespace Plugin.EvbeNor.App.Workers
                             return;
                         }
 
-                        SentOrder(item.Key, item.Value.OrderJsonData, item.Value.Revision, item.Value.GuestPhone);
+                        SendOrder(item.Key, item.Value.OrderJsonData, item.Value.Revision, item.Value.GuestPhone);
                     }
                     catch (Exception ex)
                     {

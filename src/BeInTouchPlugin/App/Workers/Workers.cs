@@ -15,8 +15,6 @@ namespace Plugin.EvbeNor.App.Workers
         /// <param name="subscriptions">Стек подписок и диспозиций отправки уведомленй.</param>
         public static void Initialize(Stack<IDisposable> subscriptions)
         {
-            Stack<IDisposable> stackSubscriptions = subscriptions;
-
             //Добавление разных фоновых процессов в композитную подписку.
             var compositeDisposable = new CompositeDisposable
             {
@@ -27,7 +25,7 @@ namespace Plugin.EvbeNor.App.Workers
             };
 
             //Добавление фоновых процессов
-            stackSubscriptions.Push(compositeDisposable);
+            subscriptions.Push(compositeDisposable);
         }
     }
 }
